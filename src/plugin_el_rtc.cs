@@ -71,33 +71,6 @@ namespace plugins
 			// returned by TransmiteGET, are wrapped as an E99 message.
 			if (resposta.Contains("nfseXmlGZipB64"))
 			{
-				// The same JSON is deserialized twice, once here into RespostaSucesso and again
-				// below into Modelo.ChaveAcesso. Both reads must keep agreeing on the payload
-				// field.
-				Resposta.Sucesso.RespostaSucesso rtComp = Resposta.Sucesso.RespostaSucesso.DeserializeJson<Resposta.Sucesso.RespostaSucesso>(resposta);
-				string nfseXmlGZipB64 = rtComp.NfseXmlGZipB64;
-				string chave = rtComp.ChaveAcesso;
-				byte[] compressed = Convert.FromBase64String(nfseXmlGZipB64);
-				string decompressed = Unzip(compressed);
-				Log.WriteLine("Nota Fiscal: \n" + decompressed);
-
-				XmlDocument doc = new XmlDocument();
-				doc.LoadXml(decompressed);
-				XmlNodeList nNFSeList = doc.GetElementsByTagName("nNFSe", "*");
-				if (nNFSeList != null && nNFSeList.Count > 0)
-				{
-					// The file name is built from the prestador CPF/CNPJ and the first nNFSe found
-					// in any namespace. CaminhoDentroDaPasta throws if the resulting path leaves
-					// the "lotes" folder.
-					string caminho = CaminhoDentroDaPasta("lotes", "lotes\\" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "\\NF" + nNFSeList[0].InnerText);
-					Log.WriteLine("Gravando arquivo Nota fiscal na pasta lotes: \n" + caminho);
-					// The directory lotes\<cnpj> is not created here. It has to exist already, for
-					// example from SalvaArquivoConsultaRps_ChaveDPS, or the StreamWriter throws.
-					System.IO.StreamWriter arquivoChave = new System.IO.StreamWriter(caminho);
-					arquivoChave.WriteLine(chave);
-					arquivoChave.Close();
-				}
-
 				// 🔹 Tenta ler o objeto JSON padrão da API
 				Modelo.ChaveAcesso objeto = new Modelo.ChaveAcesso();
 				DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(Modelo.ChaveAcesso));
@@ -124,6 +97,35 @@ namespace plugins
 
 					Log.WriteLine("NFSe ainda em processamento");
 					return;
+				}
+
+				// The same JSON is deserialized twice, once above into Modelo.ChaveAcesso and again
+				// here into RespostaSucesso. Both reads must keep agreeing on the payload field.
+				Resposta.Sucesso.RespostaSucesso rtComp = Resposta.Sucesso.RespostaSucesso.DeserializeJson<Resposta.Sucesso.RespostaSucesso>(resposta);
+				string nfseXmlGZipB64 = rtComp.NfseXmlGZipB64;
+				string chave = rtComp.ChaveAcesso;
+				byte[] compressed = Convert.FromBase64String(nfseXmlGZipB64);
+				string decompressed = Unzip(compressed);
+				Log.WriteLine("Nota Fiscal: \n" + decompressed);
+
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml(decompressed);
+				XmlNodeList nNFSeList = doc.GetElementsByTagName("nNFSe", "*");
+				if (nNFSeList != null && nNFSeList.Count > 0)
+				{
+					// The file name is built from the prestador CPF/CNPJ and the first nNFSe found
+					// in any namespace. CaminhoDentroDaPasta throws if the resulting path leaves
+					// the "lotes" folder.
+					string pasta = CaminhoDentroDaPasta("lotes", Path.Combine("lotes", envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item));
+					if (!Directory.Exists(pasta))
+					{
+						Directory.CreateDirectory(pasta);
+					}
+					string caminho = CaminhoDentroDaPasta("lotes", Path.Combine(pasta, "NF" + nNFSeList[0].InnerText));
+					Log.WriteLine("Gravando arquivo Nota fiscal na pasta lotes: \n" + caminho);
+					System.IO.StreamWriter arquivoChave = new System.IO.StreamWriter(caminho);
+					arquivoChave.WriteLine(chave);
+					arquivoChave.Close();
 				}
 
 				// Descompacta XML Gzip
@@ -227,12 +229,12 @@ namespace plugins
 			// trimmed from numero and serie. For example, "12345678000199.15.1".
 			string id = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.TrimEnd() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie.TrimEnd();
 			string pasta = "controle";
-			Log.WriteLine("Diretorio Completo = " + pasta + "\\" + id);
+			Log.WriteLine("Diretorio Completo = " + Path.Combine(pasta, id));
 			try
 			{
 				// A missing or unreadable file is only logged. chaveAcesso then stays "", and the
 				// GET goes to the bare base URL.
-				StreamReader sr = new StreamReader(CaminhoDentroDaPasta(pasta, pasta + "\\" + id));
+				StreamReader sr = new StreamReader(CaminhoDentroDaPasta(pasta, Path.Combine(pasta, id)));
 				// ReadToEnd keeps any trailing newline in the file, and that newline becomes part
 				// of the URL path.
 				chaveAcesso = sr.ReadToEnd();
@@ -1647,7 +1649,7 @@ namespace plugins
 		{
 			// A CNPJ containing ".." or a rooted path is rejected here, before any directory is
 			// created.
-			string pasta = CaminhoDentroDaPasta("lotes", "lotes\\" + cnpj);
+			string pasta = CaminhoDentroDaPasta("lotes", Path.Combine("lotes", cnpj));
 
 
 			if (!Directory.Exists(pasta))
@@ -1658,7 +1660,7 @@ namespace plugins
 			System.IO.StreamWriter arquivoDPS;
 			// The file name is "<numero>.<serie>.<tipo>", without trimming, and must match the
 			// name SelecionaChaveDPS reads.
-			pasta = CaminhoDentroDaPasta("lotes", pasta + "\\" + rps.Numero + "." + rps.Serie + "." + rps.Tipo);
+			pasta = CaminhoDentroDaPasta("lotes", Path.Combine(pasta, rps.Numero + "." + rps.Serie + "." + rps.Tipo));
 			arquivoDPS = new StreamWriter(pasta);
 			arquivoDPS.WriteLine(ID);
 			arquivoDPS.Close();
@@ -1670,8 +1672,8 @@ namespace plugins
 		/// </summary>
 		private string SelecionaChaveDPS(BeltaroConsultarNfseRpsEnvio envio)
 		{
-			string arq_chDPS = CaminhoDentroDaPasta("lotes", "lotes\\" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item +
-				"\\" + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo);
+			string arq_chDPS = CaminhoDentroDaPasta("lotes", Path.Combine("lotes", envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item,
+				envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo));
 
 			if (!File.Exists(arq_chDPS))
 			{

@@ -9,27 +9,35 @@ using Xunit;
 namespace plugins.Tests
 {
 	/// <summary>
-	/// Cada teste roda numa pasta de trabalho temporária, pois o plug-in lê e grava
-	/// configurador/, controle/ e lotes/ relativos a ela.
+	/// Cada teste roda numa pasta de trabalho temporária com uma cópia das amostras do exemplo
+	/// (configurador/, controle/, nfse/ e os envelopes), pois o plug-in lê e grava pastas relativas a ela.
 	/// </summary>
 	public abstract class PastaDeTrabalho : IDisposable
 	{
+		protected const string NACIONAL = "http://www.sped.fazenda.gov.br/nfse";
+		protected const string CHAVE = "35503081212345678000199000000000004225121234567897";
 		private readonly string anterior = Directory.GetCurrentDirectory();
-		protected readonly string pasta = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		private readonly string pasta = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
 		protected PastaDeTrabalho()
 		{
-			Directory.CreateDirectory(pasta);
+			string amostras = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "amostras");
+			foreach (string arquivo in Directory.GetFiles(amostras, "*", SearchOption.AllDirectories))
+			{
+				string copia = Path.Combine(pasta, arquivo.Substring(amostras.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(copia));
+				File.Copy(arquivo, copia);
+			}
 			Directory.SetCurrentDirectory(pasta);
 		}
 
-		protected static void Grava(string caminho, string conteudo)
+		protected static T Le<T>(string arquivo)
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(caminho)));
-			File.WriteAllText(caminho, conteudo);
+			using (StreamReader leitor = new StreamReader(arquivo))
+			{
+				return (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
+			}
 		}
-
-		protected const string NACIONAL = "http://www.sped.fazenda.gov.br/nfse";
 
 		protected static XmlDocument Serializa(object objeto)
 		{
@@ -40,7 +48,7 @@ namespace plugins.Tests
 			return xml;
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			Directory.SetCurrentDirectory(anterior);
 			Directory.Delete(pasta, true);

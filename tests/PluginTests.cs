@@ -50,7 +50,6 @@ namespace plugins.Tests
 			};
 		}
 
-		private const string CHAVE = "35503081212345678000199000000000004225121234567897";
 
 		[Fact]
 		public void CancelamentoV100()
