@@ -46,8 +46,12 @@ namespace exemplo
 				case "CancelarV101":
 					resposta = Xml(plugin.ConverteCancelarNfseEnvioV101(Le<BeltaroCancelarNfseEnvio>(args[1]), args[2]));
 					break;
+				case "ConverteDps":
+					BeltaroEnviarLoteRpsEnvio lote = Le<BeltaroEnviarLoteRpsEnvio>(args[1]);
+					resposta = Xml(plugin.ConverteEnviarLoteRpsEnvio_DPS(lote, lote.EnviarLoteRpsEnvio));
+					break;
 				default:
-					Console.Error.WriteLine("uso: exemplo.exe versao | urls | <EnviarLoteRpsSincrono|ConsultarLoteRps|ConsultarNfseRps|ConsultarNfse> <envelope.xml> [url] | <CancelarV100|CancelarV101> <envelope.xml> <chave>");
+					Console.Error.WriteLine("uso: exemplo.exe versao | urls | <EnviarLoteRpsSincrono|ConsultarLoteRps|ConsultarNfseRps|ConsultarNfse> <envelope.xml> [url] | <CancelarV100|CancelarV101> <envelope.xml> <chave> | ConverteDps <envelope.xml>");
 					Environment.Exit(1);
 					break;
 			}

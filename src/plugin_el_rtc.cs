@@ -362,7 +362,7 @@ namespace plugins
 		/// objects set. As a side effect, it writes the DPS Id to
 		/// lotes\&lt;cnpj&gt;\&lt;numero&gt;.&lt;serie&gt;.&lt;tipo&gt;.
 		/// </summary>
-		private nfse_nacional_DPS_v1_02.TCDPS ConverteEnviarLoteRpsEnvio_DPS(BeltaroEnviarLoteRpsEnvio envio, EnviarLoteRpsEnvio orig)
+		public nfse_nacional_DPS_v1_02.TCDPS ConverteEnviarLoteRpsEnvio_DPS(BeltaroEnviarLoteRpsEnvio envio, EnviarLoteRpsEnvio orig)
 		{
 			// Reading this setting ahead of the loop means that "sim" (in any case) omits the
 			// prestador IM in both branches below.
@@ -1154,16 +1154,14 @@ namespace plugins
 						dps_nacional.infDPS.valores.trib.tribFed.piscofins.vBCPisCofins = (declaracao.Servico.Valores.ValorServicos).ToString().Replace(",", ".");
 						dps_nacional.infDPS.valores.trib.tribFed.piscofins.pAliqPis = "0.65"; //O Percentual de Pis é fixo em 0.65 %;
 						valorPis = ((declaracao.Servico.Valores.ValorServicos) * percentualPis) / 100;
-						// "N2" uses the current culture. In pt-BR, 1234.56 becomes "1.234,56", and
-						// after the replace this gives "1.234.56". Below 1000 there is no grouping
-						// and the value comes out as expected.
-						dps_nacional.infDPS.valores.trib.tribFed.piscofins.vPis = valorPis.ToString("N2").Replace(",", ".");
+						// Two decimals without a group separator, as vTotTrib: 1200 gives "1200.00".
+						dps_nacional.infDPS.valores.trib.tribFed.piscofins.vPis = valorPis.ToString("#0.00").Replace(",", ".");
 
 						// "ValorCOFINS do Serviço - deduções";
 						dps_nacional.infDPS.valores.trib.tribFed.piscofins.vBCPisCofins = (declaracao.Servico.Valores.ValorServicos).ToString().Replace(",", ".");
 						dps_nacional.infDPS.valores.trib.tribFed.piscofins.pAliqCofins = "3.00"; //O Percentual de Cofins é fixo em 3.00 %
 						valorCofins = ((declaracao.Servico.Valores.ValorServicos) * percentualCofins) / 100;
-						dps_nacional.infDPS.valores.trib.tribFed.piscofins.vCofins = valorCofins.ToString("N2").Replace(",", ".");
+						dps_nacional.infDPS.valores.trib.tribFed.piscofins.vCofins = valorCofins.ToString("#0.00").Replace(",", ".");
 
 					}
 					else
