@@ -1,6 +1,5 @@
 using System.Xml;
 using nfsecomum;
-using nfsetipos;
 using Xunit;
 using eventos = nfse_nacional_eventos_v1_02;
 
@@ -33,23 +32,11 @@ namespace plugins.Tests
 
 		private static BeltaroCancelarNfseEnvio Cancelamento(string ambiente, int codigo)
 		{
-			return new BeltaroCancelarNfseEnvio
-			{
-				Ambiente = ambiente,
-				CancelarNfseEnvio = new CancelarNfseEnvio
-				{
-					Pedido = new tcPedidoCancelamento
-					{
-						InfPedidoCancelamento = new tcInfPedidoCancelamento
-						{
-							CodigoCancelamento = codigo,
-							IdentificacaoNfse = new tcIdentificacaoPessoaEmpresa { CpfCnpj = new tcCpfCnpj { Item = "12345678000199", ItemElementName = ItemChoiceType.CNPJ } }
-						}
-					}
-				}
-			};
+			BeltaroCancelarNfseEnvio envio = Le<BeltaroCancelarNfseEnvio>("CancelarNfse.xml");
+			envio.Ambiente = ambiente;
+			envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento = codigo;
+			return envio;
 		}
-
 
 		[Fact]
 		public void CancelamentoV100()
