@@ -144,8 +144,7 @@ namespace plugins
 
 				var optSN = (nfse_v1.infNFSe.DPS.infDPS.prest.regTrib.opSimpNac).ToString();
 				string simplesnacional = "";
-				// Every branch yields "2", so OptanteSimplesNacional is always "2" in the answer,
-				// whatever opSimpNac holds.
+				// An optant, MEI or ME/EPP, is OptanteSimplesNacional "1"; any other value is "2".
 				switch (optSN)
 				{
 					case "Item1":   // Não optante
@@ -153,6 +152,8 @@ namespace plugins
 						break;
 					case "Item2":   // Optante MEI
 					case "Item3":  // Optante ME/EPP
+						simplesnacional = "1";
+						break;
 					default:
 						simplesnacional = "2";
 						break;
@@ -283,6 +284,10 @@ namespace plugins
 				{
 					case "Item1":   // Não optante
 						simplesnacional = "2";
+						break;
+					case "Item2":   // Optante MEI
+					case "Item3":  // Optante ME/EPP
+						simplesnacional = "1";
 						break;
 					default:
 						simplesnacional = "2";

@@ -89,6 +89,17 @@ namespace plugins.Tests
 		}
 
 		[Fact]
+		public void AsDuasConsultasDizemSeOPrestadorEOptanteDoSimplesNacional()
+		{
+			Assert.Contains("<OptanteSimplesNacional>2</OptanteSimplesNacional>", ConsultarLoteRps(CHAVE));
+
+			string nfse = Path.Combine("nfse", CHAVE + ".xml");
+			File.WriteAllText(nfse, File.ReadAllText(nfse).Replace("<opSimpNac>1</opSimpNac>", "<opSimpNac>3</opSimpNac>"));
+			Assert.Contains("<OptanteSimplesNacional>1</OptanteSimplesNacional>", ConsultarLoteRps(CHAVE));
+			Assert.Contains("<OptanteSimplesNacional>1</OptanteSimplesNacional>", ConsultarNfseRps());
+		}
+
+		[Fact]
 		public void ConsultarNfseRpsSemArquivoDeControle()
 		{
 			File.Delete(Path.Combine("controle", "12345678000199.15.1"));
