@@ -212,7 +212,7 @@ namespace plugins
 						"<ListaMensagemRetorno>" +
 						"<MensagemRetorno>" +
 						"<Codigo>E99</Codigo>" +
-						"<Mensagem>" + resposta + "</Mensagem>" +
+						"<Mensagem>" + System.Security.SecurityElement.Escape(resposta) + "</Mensagem>" +
 						"</MensagemRetorno>" +
 						"</ListaMensagemRetorno>" +
 						"</ConsultarLoteRpsResposta>";
@@ -233,8 +233,8 @@ namespace plugins
 			Log.WriteLine("Diretorio Completo = " + Path.Combine(pasta, id));
 			try
 			{
-				// A missing or unreadable file is only logged. chaveAcesso then stays "", and the
-				// GET goes to the bare base URL.
+				// A missing or unreadable file is logged. chaveAcesso then stays "", and no GET is
+				// made: the answer is an E99 message.
 				StreamReader sr = new StreamReader(CaminhoDentroDaPasta(pasta, Path.Combine(pasta, id)));
 				// ReadToEnd keeps any trailing newline in the file, and that newline becomes part
 				// of the URL path.
@@ -258,7 +258,7 @@ namespace plugins
 
 			string token = Funcoes.FunGenericas.BuscaChaveConfigurador(envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
 
-			resposta = TransmiteGET(url, certificado, token);
+			resposta = chaveAcesso == "" ? "Chave de acesso não encontrada em " + Path.Combine(pasta, id) : TransmiteGET(url, certificado, token);
 			Log.WriteLine("RESPOSTA TRANSMITE \n" + resposta);
 
 			if (resposta.Contains("nfseXmlGZipB64"))
@@ -339,7 +339,7 @@ namespace plugins
 					"<ListaMensagemRetorno>" +
 					"<MensagemRetorno>" +
 					"<Codigo>E99</Codigo>" +
-					"<Mensagem>" + resposta + "</Mensagem>" +
+					"<Mensagem>" + System.Security.SecurityElement.Escape(resposta) + "</Mensagem>" +
 					"<Correcao>Verficiar Log do integrador para identificar erro.</Correcao>" +
 					"</MensagemRetorno>" +
 					"</ListaMensagemRetorno>" +
@@ -1581,11 +1581,10 @@ namespace plugins
 					if (webRequest.HaveResponse && httpWebResponse != null) // If we have a response (check with the documentation to see if a response is always returned)
 					{
 						Stream responseStream = httpWebResponse.GetResponseStream();
-						FileStream fs = new FileStream("lotes/aki222x.pdf", FileMode.Create);
-						httpWebResponse.GetResponseStream().CopyTo(fs);
-						byte[] buffer = new byte[fs.Length];
-						fs.Read(buffer, 0, buffer.Length);
-						fs.Write(buffer, 0, buffer.Length);
+						using (FileStream fs = new FileStream("lotes/aki222x.pdf", FileMode.Create))
+						{
+							httpWebResponse.GetResponseStream().CopyTo(fs);
+						}
 					}
 				}
 
