@@ -8,28 +8,23 @@ using Xunit;
 namespace plugins.Tests
 {
 	/// <summary>
-	/// As consultas por chave e por RPS, contra o stand-in da API nacional iniciado numa porta livre.
+	/// As consultas por chave e por RPS, contra o stand-in da API nacional, iniciado uma vez numa porta
+	/// livre e nunca fechado (fechá-lo sob o Mono derrubava às vezes o processo dos testes). Ele serve a
+	/// pasta relativa nfse/, a da pasta de trabalho do teste que roda.
 	/// </summary>
 	public class ConsultaTests : PastaDeTrabalho
 	{
+		private static readonly string url = IniciaServidor();
 		private readonly IPluginSolucao plugin = new plugin_el_rtc();
-		private readonly HttpListener servidor;
-		private readonly string url;
 
-		public ConsultaTests()
+		private static string IniciaServidor()
 		{
 			TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
 			livre.Start();
 			int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
 			livre.Stop();
-			servidor = SefinNacional.Servidor.Inicia("http://localhost:" + porta + "/SefinNacional/", Path.GetFullPath("nfse"));
-			url = "http://localhost:" + porta + "/SefinNacional/nfse";
-		}
-
-		public override void Dispose()
-		{
-			servidor.Close();
-			base.Dispose();
+			SefinNacional.Servidor.Inicia("http://localhost:" + porta + "/SefinNacional/", "nfse");
+			return "http://localhost:" + porta + "/SefinNacional/nfse";
 		}
 
 		private string ConsultarLoteRps(string chave)
