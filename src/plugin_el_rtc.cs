@@ -212,7 +212,7 @@ namespace plugins
 						"<ListaMensagemRetorno>" +
 						"<MensagemRetorno>" +
 						"<Codigo>E99</Codigo>" +
-						"<Mensagem>" + System.Security.SecurityElement.Escape(resposta) + "</Mensagem>" +
+						"<Mensagem>" + resposta.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</Mensagem>" +
 						"</MensagemRetorno>" +
 						"</ListaMensagemRetorno>" +
 						"</ConsultarLoteRpsResposta>";
@@ -236,9 +236,9 @@ namespace plugins
 				// A missing or unreadable file is logged. chaveAcesso then stays "", and no GET is
 				// made: the answer is an E99 message.
 				StreamReader sr = new StreamReader(CaminhoDentroDaPasta(pasta, Path.Combine(pasta, id)));
-				// ReadToEnd keeps any trailing newline in the file, and that newline becomes part
-				// of the URL path.
-				chaveAcesso = sr.ReadToEnd();
+				// Trim drops a trailing newline in the file, which would otherwise become part of
+				// the URL path.
+				chaveAcesso = sr.ReadToEnd().Trim();
 				sr.Close();
 				Log.WriteLine("Chave acesso = " + chaveAcesso);
 			}
@@ -339,7 +339,7 @@ namespace plugins
 					"<ListaMensagemRetorno>" +
 					"<MensagemRetorno>" +
 					"<Codigo>E99</Codigo>" +
-					"<Mensagem>" + System.Security.SecurityElement.Escape(resposta) + "</Mensagem>" +
+					"<Mensagem>" + resposta.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</Mensagem>" +
 					"<Correcao>Verficiar Log do integrador para identificar erro.</Correcao>" +
 					"</MensagemRetorno>" +
 					"</ListaMensagemRetorno>" +

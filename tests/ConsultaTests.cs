@@ -76,6 +76,7 @@ namespace plugins.Tests
 		[Fact]
 		public void ConsultarNfseRpsDevolveANfsePeloControle()
 		{
+			File.AppendAllText(Path.Combine("controle", "12345678000199.15.1"), "\r\n");
 			string resposta = ConsultarNfseRps();
 
 			Assert.StartsWith("<ConsultarNfseRpsResposta", resposta);
