@@ -21,7 +21,7 @@ namespace SefinNacional
 			Thread.Sleep(Timeout.Infinite);
 		}
 
-		public static HttpListener Inicia(string prefixo, string pasta)
+		public static void Inicia(string prefixo, string pasta)
 		{
 			HttpListener servidor = new HttpListener();
 			servidor.Prefixes.Add(prefixo);
@@ -40,7 +40,6 @@ namespace SefinNacional
 					}
 				}
 			}) { IsBackground = true }.Start();
-			return servidor;
 		}
 
 		private static void Responde(HttpListenerContext contexto, string pasta)
