@@ -141,8 +141,8 @@ namespace nfse_nacional_DPS_v1_02
 
 	public enum TSOpSimpNac
 	{
-		[XmlEnum("1")] NaoOptanteOptante,
-		[XmlEnum("2")] OptanteMEIanteMEI,
+		[XmlEnum("1")] NaoOptante,
+		[XmlEnum("2")] OptanteMEI,
 		[XmlEnum("3")] OptanteMEEPP
 	}
 

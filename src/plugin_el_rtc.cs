@@ -583,7 +583,7 @@ namespace plugins
 				if (declaracao.OptanteSimplesNacional == 2)
 				{
 
-					dps_nacional.infDPS.prest.regTrib.opSimpNac = nfse_nacional_DPS_v1_02.TSOpSimpNac.NaoOptanteOptante;
+					dps_nacional.infDPS.prest.regTrib.opSimpNac = nfse_nacional_DPS_v1_02.TSOpSimpNac.NaoOptante;
 					opcaoSN = 1;
 				}
 				else
@@ -591,7 +591,7 @@ namespace plugins
 					switch (declaracao.RegimeEspecialTributacao)
 					{
 						case 5:
-							dps_nacional.infDPS.prest.regTrib.opSimpNac = nfse_nacional_DPS_v1_02.TSOpSimpNac.OptanteMEIanteMEI;
+							dps_nacional.infDPS.prest.regTrib.opSimpNac = nfse_nacional_DPS_v1_02.TSOpSimpNac.OptanteMEI;
 							opcaoSN = 2;
 							break;
 						case 6:

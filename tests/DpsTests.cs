@@ -140,7 +140,7 @@ namespace plugins.Tests
 
 			Rps.OptanteSimplesNacional = 2;
 			dps.TCInfDPS inf = Converte();
-			Assert.Equal(dps.TSOpSimpNac.NaoOptanteOptante, inf.prest.regTrib.opSimpNac);
+			Assert.Equal(dps.TSOpSimpNac.NaoOptante, inf.prest.regTrib.opSimpNac);
 			Assert.Equal(dps.TSTipoIndTotTrib.Item0, inf.valores.trib.totTrib.Item);
 		}
 
