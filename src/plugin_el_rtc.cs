@@ -72,7 +72,7 @@ namespace plugins
 			if (resposta.Contains("nfseXmlGZipB64"))
 			{
 				// 🔹 Tenta ler o objeto JSON padrão da API
-				Modelo.ChaveAcesso objeto = new Modelo.ChaveAcesso();
+				Modelo.ChaveAcesso objeto;
 				DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(Modelo.ChaveAcesso));
 				MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(resposta));
 
@@ -263,7 +263,7 @@ namespace plugins
 
 			if (resposta.Contains("nfseXmlGZipB64"))
 			{
-				Modelo.ChaveAcesso objeto = new Modelo.ChaveAcesso();
+				Modelo.ChaveAcesso objeto;
 				DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(Modelo.ChaveAcesso));
 				MemoryStream ms = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(resposta));
 				objeto = (Modelo.ChaveAcesso)deserializer.ReadObject(ms);
@@ -383,9 +383,7 @@ namespace plugins
 
 			// Only the UTC offset of the current machine time is used. It is appended to the RPS
 			// emission date, which carries no zone of its own.
-			DateTime dataTemp = DateTime.Now;
-			string formatoFuso = "zzz";
-			formatoFuso = dataTemp.ToString(formatoFuso);
+			string formatoFuso = DateTime.Now.ToString("zzz");
 
 			// The check runs before the loop, so the loop body runs at most once and the single
 			// dps_nacional is never overwritten.
@@ -528,7 +526,7 @@ namespace plugins
 
 				// When the DPS is emitted by the prestador, only document, IM and tax regime go
 				// out. Name, contact and address are left null.
-				if (((object)dps_nacional.infDPS.tpEmit).ToString().Equals("Item1"))
+				if (dps_nacional.infDPS.tpEmit.ToString().Equals("Item1"))
 				{
 					dps_nacional.infDPS.prest = new nfse_nacional_DPS_v1_02.TCInfoPrestador();
 					dps_nacional.infDPS.prest.Item = declaracao.Prestador.CpfCnpj.Item;
@@ -573,8 +571,6 @@ namespace plugins
 					dps_nacional.infDPS.prest.end.Item = enderecoNac;
 				}
 
-				nfse_nacional_DPS_v1_02.TCEnderExt enderecoExt = new nfse_nacional_DPS_v1_02.TCEnderExt();
-				enderecoExt = null;
 				dps_nacional.infDPS.prest.regTrib = new nfse_nacional_DPS_v1_02.TCRegTrib();
 				dps_nacional.infDPS.prest.regTrib.regApTribSNSpecified = false;
 				sbyte opcaoSN = 0;
@@ -682,8 +678,7 @@ namespace plugins
 					enderecoNac2.cMun = declaracao.Tomador.Endereco.CodigoMunicipio.ToString();
 					enderecoNac2.CEP = declaracao.Tomador.Endereco.Cep;
 
-					object item2 = enderecoNac2;
-					dps_nacional.infDPS.toma.end.Item = (nfse_nacional_DPS_v1_02.TCEnderNac)item2;
+					dps_nacional.infDPS.toma.end.Item = enderecoNac2;
 				}
 
 				else
@@ -697,14 +692,12 @@ namespace plugins
 					enderecoExt2.xCidade = "EXTERIOR";
 					enderecoExt2.xEstProvReg = "EXTERIOR";
 
-					var item = enderecoExt2;
-
 					// complemento: endpost
 					string endpost = FunGenericas.BuscaCampoComplementoRps(envio, "endPostExterior", rps.IdentificacaoRps.Numero, rps.IdentificacaoRps.Serie, rps.IdentificacaoRps.Tipo);
 					if (String.IsNullOrEmpty(endpost)) endpost = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "endPostExterior");
-					if (!String.IsNullOrEmpty(endpost)) item.cEndPost = endpost.Trim().ToUpper();
+					if (!String.IsNullOrEmpty(endpost)) enderecoExt2.cEndPost = endpost.Trim().ToUpper();
 
-					dps_nacional.infDPS.toma.end.Item = item;
+					dps_nacional.infDPS.toma.end.Item = enderecoExt2;
 
 
 				}
@@ -761,26 +754,20 @@ namespace plugins
 					// "01.05.01" becomes "010501".
 					dps_nacional.infDPS.serv.cServ.cIntContrib = cIntContrib.Replace(".", "");
 				}
-				dps_nacional.infDPS.serv.comExt = new nfse_nacional_DPS_v1_02.TCComExterior();
 					dps_nacional.infDPS.serv.comExt = null;
 
 
-				dps_nacional.infDPS.serv.lsadppu = new nfse_nacional_DPS_v1_02.TCLocacaoSublocacao();
 				dps_nacional.infDPS.serv.lsadppu = null;
-				dps_nacional.infDPS.serv.obra = new nfse_nacional_DPS_v1_02.TCInfoObra();
 				dps_nacional.infDPS.serv.obra = null;
-				dps_nacional.infDPS.serv.atvEvento = new nfse_nacional_DPS_v1_02.TCAtvEvento();
 				dps_nacional.infDPS.serv.atvEvento = null;
-				dps_nacional.infDPS.serv.explRod = new nfse_nacional_DPS_v1_02.TCExploracaoRodoviaria();
 				dps_nacional.infDPS.serv.explRod = null;
-				dps_nacional.infDPS.serv.infoCompl = new nfse_nacional_DPS_v1_02.TCInfoCompl();
 				dps_nacional.infDPS.serv.infoCompl = null;
 
 				#endregion
 				#region VALORES
 				dps_nacional.infDPS.valores.vServPrest = new nfse_nacional_DPS_v1_02.TCVServPrest();
 
-				if (((object)dps_nacional.infDPS.tpEmit).ToString().Equals("Item1"))
+				if (dps_nacional.infDPS.tpEmit.ToString().Equals("Item1"))
 				{
 					dps_nacional.infDPS.valores.vServPrest.vReceb = null;
 				}
@@ -802,7 +789,6 @@ namespace plugins
 						dps_nacional.infDPS.valores.vDescCondIncond.vDescCond = (declaracao.Servico.Valores.DescontoCondicionado) > 0 ? (declaracao.Servico.Valores.DescontoCondicionado).ToString().Replace(",", ".") : null;
 					}
 
-					dps_nacional.infDPS.valores.vDedRed = new nfse_nacional_DPS_v1_02.TCInfoDedRed();
 					dps_nacional.infDPS.valores.vDedRed = null;
 					//Alterado em função das deduções agora prevista no manual DPS
 					if (dps_nacional.infDPS.valores.trib != null)
@@ -827,7 +813,6 @@ namespace plugins
 							break;
 					}
 
-					dps_nacional.infDPS.valores.trib.tribMun.BM = new nfse_nacional_DPS_v1_02.TCBeneficioMunicipal();
 					dps_nacional.infDPS.valores.trib.tribMun.BM = null;
 
 					switch (declaracao.Servico.IssRetido)
@@ -1199,7 +1184,6 @@ namespace plugins
 				else
 				{
 					nfse_nacional_DPS_v1_02.TSTipoIndTotTrib indicadorTotalAproximado = nfse_nacional_DPS_v1_02.TSTipoIndTotTrib.Item0;
-					indicadorTotalAproximado = nfse_nacional_DPS_v1_02.TSTipoIndTotTrib.Item0;
 					//0, Bem. Alíquotas-valores zerados ou não informados, pois a informação não é gerada pelo sistema emissor.
 					dps_nacional.infDPS.valores.trib.totTrib.Item = indicadorTotalAproximado;
 				}
@@ -1580,7 +1564,6 @@ namespace plugins
 				{
 					if (webRequest.HaveResponse && httpWebResponse != null) // If we have a response (check with the documentation to see if a response is always returned)
 					{
-						Stream responseStream = httpWebResponse.GetResponseStream();
 						using (FileStream fs = new FileStream("lotes/aki222x.pdf", FileMode.Create))
 						{
 							httpWebResponse.GetResponseStream().CopyTo(fs);
