@@ -60,10 +60,10 @@ namespace plugins
 			string token = FunGenericas.BuscaChaveConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
 
 
-			string url_Venda = url + "/" + chaveAcesso;
+			string url_Consulta = url + "/" + chaveAcesso;
 
 
-			resposta = TransmiteGET(url_Venda, certificado, token);
+			resposta = TransmiteGET(url_Consulta, certificado, token);
 			Log.WriteLine("RESPOSTA TRANSMITE \n" + resposta);
 
 			// This is a plain substring test on the raw body. Any body that contains the field
@@ -101,9 +101,9 @@ namespace plugins
 
 				// The same JSON is deserialized twice, once above into Modelo.ChaveAcesso and again
 				// here into RespostaSucesso. Both reads must keep agreeing on the payload field.
-				Resposta.Sucesso.RespostaSucesso rtComp = Resposta.Sucesso.RespostaSucesso.DeserializeJson<Resposta.Sucesso.RespostaSucesso>(resposta);
-				string nfseXmlGZipB64 = rtComp.NfseXmlGZipB64;
-				string chave = rtComp.ChaveAcesso;
+				Resposta.Sucesso.RespostaSucesso respostaSucesso = Resposta.Sucesso.RespostaSucesso.DeserializeJson<Resposta.Sucesso.RespostaSucesso>(resposta);
+				string nfseXmlGZipB64 = respostaSucesso.NfseXmlGZipB64;
+				string chave = respostaSucesso.ChaveAcesso;
 				byte[] compressed = Convert.FromBase64String(nfseXmlGZipB64);
 				string decompressed = Unzip(compressed);
 				Log.WriteLine("Nota Fiscal: \n" + decompressed);
@@ -412,18 +412,18 @@ namespace plugins
 				//defindo o tipo de inscricao federal do prestador
 				string tipoInscricaoFederal = "";
 				string prestadorCpfCnpj = orig.LoteRps.ListaRps[iNumeroRps].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
-				string prestadoCnpj = "";
+				string inscricaoFederal = "";
 				// An 11-character document is taken as a CPF (type 1) and anything else as a CNPJ
 				// (type 2). Both are padded to 14 characters, so a CPF carries 3 leading zeros.
 				if (prestadorCpfCnpj.Length == 11)
 				{
 					tipoInscricaoFederal = "1";
-					prestadoCnpj = prestadorCpfCnpj.PadLeft(14, '0');
+					inscricaoFederal = prestadorCpfCnpj.PadLeft(14, '0');
 				}
 				else
 				{
 					tipoInscricaoFederal = "2";
-					prestadoCnpj = prestadorCpfCnpj.PadLeft(14, '0');
+					inscricaoFederal = prestadorCpfCnpj.PadLeft(14, '0');
 				}
 				int x;
 				string serie;
@@ -438,7 +438,7 @@ namespace plugins
 					serie = rps.IdentificacaoRps.Serie.PadLeft(5, '0');
 				}
 				string numeroRps = rps.IdentificacaoRps.Numero.PadLeft(15, '0');
-				dps_nacional.infDPS.Id = "DPS" + cMun + tipoInscricaoFederal + prestadoCnpj + serie + numeroRps;
+				dps_nacional.infDPS.Id = "DPS" + cMun + tipoInscricaoFederal + inscricaoFederal + serie + numeroRps;
 
 				// The key file is written before the rest of the DPS is built. A later exception,
 				// for example a missing NBS or aliquota, still leaves the file behind.
